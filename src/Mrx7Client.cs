@@ -501,7 +501,7 @@ namespace Yamaha_Mrx7_V._1._2._0
 
         public void initialize()
         {
-
+            mrxSetDisconnected();
         }
 
         /// <summary>
