@@ -154,13 +154,12 @@ namespace Yamaha_Mrx7_V._1._2._0
             // The busy flag is raised for 0.5 s around a poll burst and drops on its own when the
             // timer fires.
             startBusyTimer();
-            ushort[] array = channelPollEnable;
             // Index 0 of the poll array is skipped, so channel n is enabled by element n and an
             // array of length 1 or less polls nothing.
-            int numElements = array.Length - 1;
+            int numElements = channelPollEnable.Length - 1;
             for (ushort i = 1; i <= numElements; i++)
             {
-                if (array[i] == 1)
+                if (channelPollEnable[i] == 1)
                 {
                     mrxGetParameter(i);
                 }
