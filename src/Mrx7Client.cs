@@ -414,9 +414,8 @@ namespace Yamaha_Mrx7_V._1._2._0
         private void mrxParseData(string data)
         {
             stopNoAnswerTimer();
-            // Order matters: the "setn"/"getn" checks must come before the "set"/"get" ones,
-            // because a line containing "setn MTX:Index" does not contain "set MTX:Index" but the
-            // reverse ordering keeps each branch exclusive. Every received line first cancels the
+            // The "setn"/"getn" checks and the "set"/"get" ones are exclusive, as a line containing
+            // "setn MTX:Index" never contains "set MTX:Index". Every received line first cancels the
             // no-answer timer, so any reply counts as proof the link is alive.
             if (data.Contains("OK setn MTX:Index") | data.Contains("OKm setn MTX:Index") | data.Contains("OK getn MTX:Index") | data.Contains("NOTIFY setn MTX:Index")) // set, getn answer
             {
